@@ -109,6 +109,9 @@ namespace ZalsaNia.Cam.NC.PostProcessors.Bases.Fanuc.Brother
       GOTO_X.FiveAxisOffsetValue = 0.0;
       GOTO_Y.FiveAxisOffsetValue = 0.0;
       GOTO_Z.FiveAxisOffsetValue = 0.0;
+      X_CENTER.FiveAxisOffsetValue = 0.0;
+      Y_CENTER.FiveAxisOffsetValue = 0.0;
+      Z_CENTER.FiveAxisOffsetValue = 0.0;
       BROTHER_TURN_CCS_AXIS.DataVoid();
       if (!IS_SPINDLE_PART.IsDataVoid() && CurrentOperation.Context != null)
       {
