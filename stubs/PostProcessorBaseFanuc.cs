@@ -173,8 +173,8 @@ namespace ZalsaNia.Cam.NC.PostProcessors.Bases.Fanuc
     {
       var eventName = inTokens[0];
       var words = new Dictionary<string, string> { ["EVENT"] = eventName };
-      foreach (var word in inTokens.Skip(1))
-        words[word[..word.IndexOf('=')]] = word[(word.IndexOf('=') + 1)..];
+      foreach (var word in inTokens.Skip(1).Select(x => x.Split('=', 2)))
+        words[word[0]] = word[1];
       line = new PPContext(words);
       if (eventName == "OPERATION_BEGIN")
       {
