@@ -189,13 +189,14 @@ namespace ZalsaNia.Cam.NC.PostProcessors.Bases.Fanuc
       foreach (var name in given)
       {
         var data = PPDataList[name];
+        var value = line.GetDataValue(name);
         data.DatabaseText = words[name];
         if (words[name].Length == 0)
           data.DataVoid();
-        else if (double.IsNaN(line.GetDataValue(name)))
+        else if (double.IsNaN(value))
           data.Text = words[name];
         else
-          data.Value = line.GetDataValue(name);
+          data.Value = value;
       }
       foreach (var name in given)
         RunDelegates("VALUE " + name, name);
