@@ -151,8 +151,8 @@ namespace ZalsaNia.Cam.NC.PostProcessors.Bases.Fanuc
         text = text.Trim();
         if (text.StartsWith('[') && text.EndsWith(']'))
           parameters[text[1..^1]] = new PPContext(section = new Dictionary<string, string>());
-        else if (text.Contains('='))
-          section[text[..text.IndexOf('=')].Trim()] = text[(text.IndexOf('=') + 1)..].Trim();
+        else if (text.Split('=', 2) is [var name, var value])
+          section[name.Trim()] = value.Trim();
       }
 
       LoadNewPPData();
