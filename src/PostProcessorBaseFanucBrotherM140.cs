@@ -293,7 +293,7 @@ namespace ZalsaNia.Cam.NC.PostProcessors.Bases.Fanuc.Brother
       // A.
       if (!GOTO_A.IsSameOldAndNew())
         return;
-      if (PPGeo.IsAngleEqual(GOTO_A.Value, CurrentOperation.Context.GetDataValue("AXIS_A")))
+      if (CurrentOperation.Context != null && PPGeo.IsAngleEqual(GOTO_A.Value, CurrentOperation.Context.GetDataValue("AXIS_A")))
         IS_BROTHER_RPM_TO_START.Value = 1;
     }
 

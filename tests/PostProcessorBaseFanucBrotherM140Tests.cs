@@ -13,10 +13,22 @@ namespace ZalsaNia.Cam.NC.PostProcessors.Bases.Fanuc.Brother.Tests
     private const string Machine = "[ISO]\nmain_origin=54\n[BROTHER_SPECIFIC]\nturn_origin_A-90=55";
     private const string TurnPlusY = "OPERATION_BEGIN IS_SPINDLE_PART=1 AXIS_A=0 FRAME_X=0,1,0\n";
 
-    private static string[] Run(string inToolpath, string inMachine = Machine)
+    /// <summary>
+    /// A host whose operations come without a context.
+    /// </summary>
+    private class PostWithoutOperationContext : PostProcessorBaseFanucBrotherM140
+    {
+      public override void LoadDelegateDatabaseEvent()
+      {
+        AddDelegateDatabaseEvent("OPERATION_BEGIN", _ => { CurrentOperation.Context = null; return true; });
+        base.LoadDelegateDatabaseEvent();
+      }
+    }
+
+    private static string[] Run(string inToolpath, string inMachine = Machine, PostProcessorBaseFanucBrotherM140 inPost = null)
     {
       var output = new StringWriter();
-      new PostProcessorBaseFanucBrotherM140().Generate(new StringReader(inMachine), new StringReader(inToolpath), output);
+      (inPost ?? new PostProcessorBaseFanucBrotherM140()).Generate(new StringReader(inMachine), new StringReader(inToolpath), output);
       return output.ToString().Split(Environment.NewLine);
     }
 
@@ -87,6 +99,8 @@ namespace ZalsaNia.Cam.NC.PostProcessors.Bases.Fanuc.Brother.Tests
         "OPERATION_BEGIN IS_SPINDLE_PART=1 AXIS_A=10 IS_CCS_TO_START=\n" + move);
       var flagged = Enumerable.Range(0, blocks.Length).Where(i => blocks[i].Contains("IS_BROTHER_RPM_TO_START=1"));
       Assert.Equal(new[] { 2, 5 }, flagged);
+      var withoutContext = Run("OPERATION_BEGIN IS_SPINDLE_PART=1 AXIS_A=0\n" + move + move, inPost: new PostWithoutOperationContext());
+      Assert.DoesNotContain("IS_BROTHER_RPM_TO_START", withoutContext[2]);
     }
 
     [Theory]
