@@ -75,7 +75,7 @@ namespace ZalsaNia.Cam.NC.PostProcessors.Kernel.G
     {
       var x = inXVector.Unit;
       var y = x.Orthogonal;
-      Matrix = new CoordinateSystem(new Point3D(0, 0, 0), x, y, x.CrossProduct(y));
+      Matrix = new CoordinateSystem(Point3D.Origin, x, y, x.CrossProduct(y));
     }
 
     public PPGeoVector XVector => new PPGeoVector(Matrix.XAxis.X, Matrix.XAxis.Y, Matrix.XAxis.Z);
@@ -115,7 +115,7 @@ namespace ZalsaNia.Cam.NC.PostProcessors.Kernel.G
 
     public PPGeoTransform GetRotationTransform()
     {
-      return new PPGeoTransform { Matrix = new CoordinateSystem(new Point3D(0, 0, 0), Matrix.XAxis, Matrix.YAxis, Matrix.ZAxis) };
+      return new PPGeoTransform { Matrix = new CoordinateSystem(Point3D.Origin, Matrix.XAxis, Matrix.YAxis, Matrix.ZAxis) };
     }
 
     public bool IsIdentity() => Matrix.Equals(new CoordinateSystem(), IdentityPrecision);
