@@ -14,7 +14,7 @@ namespace ZalsaNia.Cam.NC.PostProcessors.Bases.Fanuc.Brother.Tests
     private const string TurnPlusY = "OPERATION_BEGIN IS_SPINDLE_PART=1 AXIS_A=0 FRAME_X=0,1,0\n";
 
     /// <summary>
-    /// A host whose operations come without a context.
+    /// A post that clears the context the host gives each operation.
     /// </summary>
     private class PostWithoutOperationContext : PostProcessorBaseFanucBrotherM140
     {
